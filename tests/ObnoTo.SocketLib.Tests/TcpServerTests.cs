@@ -1,0 +1,177 @@
+using System.Linq;
+using System.Net.Sockets;
+using Xunit;
+
+namespace ObnoTo.SocketLib.Tests
+{
+    public class TcpServerTests
+    {
+        [Fact]
+        public void AcceptedClientBecomesSessionConnectedBeforeItsData()
+        {
+            using (ServerHost host = new ServerHost(10))
+            {
+                host.Start();
+                using (TcpClient client = host.Connect())
+                {
+                    client.GetStream().Write(new byte[] { 1, 2, 3 });
+                    host.Events.WaitFor("recv ");
+                    string id = host.SessionId(1);
+
+                    Assert.Equal(new[] { "connect " + id + " True", "recv " + id + " 01-02-03" }, host.Events.All);
+                    Assert.True(host.Server.ClientSessionList.ContainsKey(id));
+                }
+            }
+        }
+
+        [Fact]
+        public void ReceivedDataIsACopyOfJustThoseBytes()
+        {
+            using (ServerHost host = new ServerHost(10))
+            {
+                host.Start();
+                using (TcpClient client = host.Connect())
+                {
+                    client.GetStream().Write(new byte[] { 1, 2, 3, 4 });
+                    host.Events.WaitFor("recv ");
+                    client.GetStream().Write(new byte[] { 9 });
+                    host.Events.WaitFor("recv ", 2);
+
+                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, host.Received[0]);
+                    Assert.Equal(new byte[] { 9 }, host.Received[1]);
+                }
+            }
+        }
+
+        [Fact]
+        public void SendDataToSessionSendsWholeDataInChunks()
+        {
+            using (ServerHost host = new ServerHost(10))
+            {
+                host.Server.SendBufferSize = 1000;
+                host.Start();
+                using (TcpClient client = host.Connect())
+                {
+                    string id = host.SessionId(1);
+                    byte[] data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
+
+                    Assert.Equal(0, host.Server.SendDataToSession(id, data));
+                    Assert.Equal(data, Net.ReadExactly(client, data.Length));
+                    host.Events.WaitFor("send " + id + " 2500");
+                }
+            }
+        }
+
+        [Fact]
+        public void SendDataToSessionRefusesUnknownIdAndBusyWriteObjects()
+        {
+            using (ServerHost host = new ServerHost(1))
+            {
+                host.Start();
+                using (TcpClient client = new TcpClient { ReceiveBufferSize = 65536 })
+                {
+                    client.Connect(host.EndPoint);
+                    string id = host.SessionId(1);
+                    byte[] big = new byte[8 << 20];
+
+                    Assert.Equal(-2, host.Server.SendDataToSession("unknown", big));
+                    // The client reads nothing yet, so the one write object stays busy with big.
+                    Assert.Equal(0, host.Server.SendDataToSession(id, big));
+                    Assert.Equal(-1, host.Server.SendDataToSession(id, new byte[] { 1 }));
+                    Net.ReadExactly(client, big.Length);
+                    host.Events.WaitFor("send " + id + " " + big.Length);
+                    Assert.Equal(0, host.Server.SendDataToSession(id, new byte[] { 1 }));
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientBeyondMaxConnectionsIsClosedAtOnce()
+        {
+            using (ServerHost host = new ServerHost(1))
+            {
+                host.Start();
+                using (TcpClient first = host.Connect())
+                using (TcpClient extra = host.Connect())
+                {
+                    host.SessionId(1);
+
+                    Assert.Equal(0, Net.Read(extra));
+                    Assert.Equal(1, host.Server.GetClientSessionCount());
+                    Assert.Single(host.Events.All);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientThatLeavesIsRemovedAndFreesItsSlot()
+        {
+            using (ServerHost host = new ServerHost(1))
+            {
+                host.Start();
+                TcpClient client = host.Connect();
+                string id = host.SessionId(1);
+                client.Close();
+
+                host.Events.WaitFor("disconnect " + id);
+                Assert.Null(host.Server.GetClientSessionById(id));
+                Assert.Equal(0, host.Server.GetClientSessionCount());
+                using (TcpClient next = host.Connect())
+                {
+                    string nextId = host.SessionId(2);
+                    next.GetStream().Write(new byte[] { 7 });
+                    host.Events.WaitFor("recv " + nextId + " 07");
+                }
+            }
+        }
+
+        [Fact]
+        public void IdleSessionIsClosedAtTheTimersFirstTick()
+        {
+            using (ServerHost host = new ServerHost(10))
+            {
+                host.Server.ClientSessionTimeout = 0;
+                host.Start();
+                using (TcpClient client = host.Connect())
+                {
+                    string id = host.SessionId(1);
+
+                    host.Events.WaitFor("disconnect " + id, 1, 75000);
+                    Assert.Equal(0, Net.Read(client));
+                    Assert.Equal(0, host.Server.GetClientSessionCount());
+                }
+            }
+        }
+
+        [Fact]
+        public void StopClosesAllRestartListensAgainDisposeReleasesAll()
+        {
+            using (ServerHost host = new ServerHost(1))
+            {
+                host.Start();
+                using (TcpClient first = host.Connect())
+                {
+                    string id = host.SessionId(1);
+                    host.Server.StopServer();
+
+                    Assert.Equal(0, Net.Read(first));
+                    host.Events.WaitFor("disconnect " + id);
+                    Assert.Equal(0, host.Server.GetClientSessionCount());
+                    Assert.Throws<SocketException>(() => host.Connect());
+                }
+
+                host.Start();
+                using (TcpClient second = host.Connect())
+                {
+                    string id = host.SessionId(2);
+                    second.GetStream().Write(new byte[] { 5 });
+                    host.Events.WaitFor("recv " + id + " 05");
+
+                    host.Server.Dispose();
+                    Assert.Equal(0, Net.Read(second));
+                    Assert.Throws<SocketException>(() => host.Connect());
+                }
+            }
+        }
+    }
+}
