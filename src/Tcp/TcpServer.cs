@@ -94,9 +94,9 @@ namespace ObnoTo.SocketLib.Tcp
         private Dictionary<string, TcpConnectionSession> mClientSessionList = null;
 
         /// <summary>
-        /// 会话列表操作锁
+        /// 会话列表操作锁（可递归：关闭会话时断开事件在持有锁的同一线程上再次获取写锁）
         /// </summary>
-        private System.Threading.ReaderWriterLockSlim SessionLock = new ReaderWriterLockSlim();
+        private System.Threading.ReaderWriterLockSlim SessionLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
 
 

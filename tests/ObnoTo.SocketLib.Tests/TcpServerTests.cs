@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net.Sockets;
+using ObnoTo.SocketLib.Tcp;
 using Xunit;
 
 namespace ObnoTo.SocketLib.Tests
@@ -121,6 +122,37 @@ namespace ObnoTo.SocketLib.Tests
                     string nextId = host.SessionId(2);
                     next.GetStream().Write(new byte[] { 7 });
                     host.Events.WaitFor("recv " + nextId + " 07");
+                }
+            }
+        }
+
+        [Fact]
+        public void SessionsAreCountedFoundAddedAndClosedAndRemoved()
+        {
+            using (ServerHost host = new ServerHost(2))
+            {
+                host.Start();
+                using (TcpClient first = host.Connect())
+                using (TcpClient second = host.Connect())
+                {
+                    string id = host.SessionId(1);
+                    host.SessionId(2);
+                    Assert.Equal(2, host.Server.GetClientSessionCount());
+                    Assert.Equal(id, host.Server.GetClientSessionById(id).SessionID);
+                    Assert.Null(host.Server.GetClientSessionById("unknown"));
+
+                    host.Server.CloseAndRemoveClientSession(id);
+                    Assert.Equal(0, Net.Read(first));
+                    Assert.Equal(1, host.Server.GetClientSessionCount());
+                    Assert.Single(host.Events.WaitFor("disconnect " + id));
+                    using (TcpClient third = host.Connect())
+                    {
+                        host.SessionId(3);
+                        TcpConnectionSession own = new TcpConnectionSession(Net.Args(16));
+                        host.Server.AddClientSession(own);
+                        Assert.Same(own, host.Server.GetClientSessionById(own.SessionID));
+                        Assert.Equal(3, host.Server.GetClientSessionCount());
+                    }
                 }
             }
         }
