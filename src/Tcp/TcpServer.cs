@@ -695,9 +695,15 @@ namespace ObnoTo.SocketLib.Tcp
             }
 
             //清理异步对象
-            ReadPool.Push(theSession.ReadAsyncEventArgs);
+            // When the server closed the session, its receive is still being aborted and the read
+            // object can take no new receive until that ends. So a new object takes over its buffer
+            // slice, and the old one is disposed as soon as its receive has ended.
+            SocketAsyncEventArgs readAsyncEventArgs = new SocketAsyncEventArgs();
+            readAsyncEventArgs.SetBuffer(theSession.ReadAsyncEventArgs.Buffer, theSession.ReadAsyncEventArgs.Offset, theSession.ReadAsyncEventArgs.Count);
+            theSession.ReadAsyncEventArgs.Dispose();
+            ReadPool.Push(readAsyncEventArgs);
 
-            // By this point the session's read object is back in ReadPool, so the slot is free for
+            // By this point the session's buffer slice is back in ReadPool, so the slot is free for
             // a new connection.
             OnServerSessionDisconnected(new SessionDisconnectedEventArgs(theSession.SessionID));
         }

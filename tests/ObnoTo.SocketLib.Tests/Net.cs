@@ -14,6 +14,13 @@ namespace ObnoTo.SocketLib.Tests
     /// </summary>
     internal static class Net
     {
+        static Net()
+        {
+            // xunit runs the tests on pool threads and they block while they wait, so the pool
+            // gets threads enough for the library's socket callbacks to run at once.
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         /// <summary>
         /// A loopback end point on a port the system picked and that is free again.
         /// </summary>
@@ -34,14 +41,6 @@ namespace ObnoTo.SocketLib.Tests
             SocketAsyncEventArgs args = new SocketAsyncEventArgs();
             args.SetBuffer(new byte[size], 0, size);
             return args;
-        }
-
-        public static TcpClient Connect(IPEndPoint endPoint)
-        {
-            TcpClient client = new TcpClient();
-            client.Connect(endPoint);
-            client.ReceiveTimeout = 5000;
-            return client;
         }
 
         public static byte[] ReadExactly(TcpClient client, int count)
@@ -114,6 +113,7 @@ namespace ObnoTo.SocketLib.Tests
         public readonly IPEndPoint EndPoint = Net.FreeEndPoint();
         public readonly Recorder Events = new Recorder();
         public readonly List<byte[]> Received = new List<byte[]>();
+        private readonly List<TcpClient> Clients = new List<TcpClient>();
 
         public ServerHost(int maxConnections)
         {
@@ -136,9 +136,15 @@ namespace ObnoTo.SocketLib.Tests
             Server.StartServer(EndPoint, 10);
         }
 
-        public TcpClient Connect()
+        /// <summary>
+        /// A connected client; it is closed after the server, when the host is disposed.
+        /// </summary>
+        public TcpClient Connect(int receiveBufferSize = 65536)
         {
-            return Net.Connect(EndPoint);
+            TcpClient client = new TcpClient { ReceiveBufferSize = receiveBufferSize, ReceiveTimeout = 5000 };
+            Clients.Add(client);
+            client.Connect(EndPoint);
+            return client;
         }
 
         /// <summary>
@@ -152,6 +158,7 @@ namespace ObnoTo.SocketLib.Tests
         public void Dispose()
         {
             Server.Dispose();
+            Clients.ForEach(c => c.Dispose());
         }
     }
 }

@@ -13,15 +13,12 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(10))
             {
                 host.Start();
-                using (TcpClient client = host.Connect())
-                {
-                    client.GetStream().Write(new byte[] { 1, 2, 3 });
-                    host.Events.WaitFor("recv ");
-                    string id = host.SessionId(1);
+                host.Connect().GetStream().Write(new byte[] { 1, 2, 3 });
+                host.Events.WaitFor("recv ");
+                string id = host.SessionId(1);
 
-                    Assert.Equal(new[] { "connect " + id + " True", "recv " + id + " 01-02-03" }, host.Events.All);
-                    Assert.True(host.Server.ClientSessionList.ContainsKey(id));
-                }
+                Assert.Equal(new[] { "connect " + id + " True", "recv " + id + " 01-02-03" }, host.Events.All);
+                Assert.True(host.Server.ClientSessionList.ContainsKey(id));
             }
         }
 
@@ -31,16 +28,14 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(10))
             {
                 host.Start();
-                using (TcpClient client = host.Connect())
-                {
-                    client.GetStream().Write(new byte[] { 1, 2, 3, 4 });
-                    host.Events.WaitFor("recv ");
-                    client.GetStream().Write(new byte[] { 9 });
-                    host.Events.WaitFor("recv ", 2);
+                TcpClient client = host.Connect();
+                client.GetStream().Write(new byte[] { 1, 2, 3, 4 });
+                host.Events.WaitFor("recv ");
+                client.GetStream().Write(new byte[] { 9 });
+                host.Events.WaitFor("recv ", 2);
 
-                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, host.Received[0]);
-                    Assert.Equal(new byte[] { 9 }, host.Received[1]);
-                }
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, host.Received[0]);
+                Assert.Equal(new byte[] { 9 }, host.Received[1]);
             }
         }
 
@@ -51,15 +46,13 @@ namespace ObnoTo.SocketLib.Tests
             {
                 host.Server.SendBufferSize = 1000;
                 host.Start();
-                using (TcpClient client = host.Connect())
-                {
-                    string id = host.SessionId(1);
-                    byte[] data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
+                TcpClient client = host.Connect();
+                string id = host.SessionId(1);
+                byte[] data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
 
-                    Assert.Equal(0, host.Server.SendDataToSession(id, data));
-                    Assert.Equal(data, Net.ReadExactly(client, data.Length));
-                    host.Events.WaitFor("send " + id + " 2500");
-                }
+                Assert.Equal(0, host.Server.SendDataToSession(id, data));
+                Assert.Equal(data, Net.ReadExactly(client, data.Length));
+                host.Events.WaitFor("send " + id + " 2500");
             }
         }
 
@@ -69,20 +62,17 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(1))
             {
                 host.Start();
-                using (TcpClient client = new TcpClient { ReceiveBufferSize = 65536 })
-                {
-                    client.Connect(host.EndPoint);
-                    string id = host.SessionId(1);
-                    byte[] big = new byte[8 << 20];
+                TcpClient client = host.Connect();
+                string id = host.SessionId(1);
+                byte[] big = new byte[8 << 20];
 
-                    Assert.Equal(-2, host.Server.SendDataToSession("unknown", big));
-                    // The client reads nothing yet, so the one write object stays busy with big.
-                    Assert.Equal(0, host.Server.SendDataToSession(id, big));
-                    Assert.Equal(-1, host.Server.SendDataToSession(id, new byte[] { 1 }));
-                    Net.ReadExactly(client, big.Length);
-                    host.Events.WaitFor("send " + id + " " + big.Length);
-                    Assert.Equal(0, host.Server.SendDataToSession(id, new byte[] { 1 }));
-                }
+                Assert.Equal(-2, host.Server.SendDataToSession("unknown", big));
+                // The client reads nothing yet, so the one write object stays busy with big.
+                Assert.Equal(0, host.Server.SendDataToSession(id, big));
+                Assert.Equal(-1, host.Server.SendDataToSession(id, new byte[] { 1 }));
+                Net.ReadExactly(client, big.Length);
+                host.Events.WaitFor("send " + id + " " + big.Length);
+                Assert.Equal(0, host.Server.SendDataToSession(id, new byte[] { 1 }));
             }
         }
 
@@ -92,15 +82,12 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(1))
             {
                 host.Start();
-                using (TcpClient first = host.Connect())
-                using (TcpClient extra = host.Connect())
-                {
-                    host.SessionId(1);
+                host.Connect();
+                host.SessionId(1);
 
-                    Assert.Equal(0, Net.Read(extra));
-                    Assert.Equal(1, host.Server.GetClientSessionCount());
-                    Assert.Single(host.Events.All);
-                }
+                Assert.Equal(0, Net.Read(host.Connect()));
+                Assert.Equal(1, host.Server.GetClientSessionCount());
+                Assert.Single(host.Events.All);
             }
         }
 
@@ -110,19 +97,14 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(1))
             {
                 host.Start();
-                TcpClient client = host.Connect();
+                host.Connect().Close();
                 string id = host.SessionId(1);
-                client.Close();
 
                 host.Events.WaitFor("disconnect " + id);
                 Assert.Null(host.Server.GetClientSessionById(id));
                 Assert.Equal(0, host.Server.GetClientSessionCount());
-                using (TcpClient next = host.Connect())
-                {
-                    string nextId = host.SessionId(2);
-                    next.GetStream().Write(new byte[] { 7 });
-                    host.Events.WaitFor("recv " + nextId + " 07");
-                }
+                host.Connect().GetStream().Write(new byte[] { 7 });
+                host.Events.WaitFor("recv " + host.SessionId(2) + " 07");
             }
         }
 
@@ -132,28 +114,25 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(2))
             {
                 host.Start();
-                using (TcpClient first = host.Connect())
-                using (TcpClient second = host.Connect())
-                {
-                    string id = host.SessionId(1);
-                    host.SessionId(2);
-                    Assert.Equal(2, host.Server.GetClientSessionCount());
-                    Assert.Equal(id, host.Server.GetClientSessionById(id).SessionID);
-                    Assert.Null(host.Server.GetClientSessionById("unknown"));
+                TcpClient first = host.Connect();
+                host.Connect();
+                string id = host.SessionId(1);
+                host.SessionId(2);
+                Assert.Equal(2, host.Server.GetClientSessionCount());
+                Assert.Equal(id, host.Server.GetClientSessionById(id).SessionID);
+                Assert.Null(host.Server.GetClientSessionById("unknown"));
 
-                    host.Server.CloseAndRemoveClientSession(id);
-                    Assert.Equal(0, Net.Read(first));
-                    Assert.Equal(1, host.Server.GetClientSessionCount());
-                    Assert.Single(host.Events.WaitFor("disconnect " + id));
-                    using (TcpClient third = host.Connect())
-                    {
-                        host.SessionId(3);
-                        TcpConnectionSession own = new TcpConnectionSession(Net.Args(16));
-                        host.Server.AddClientSession(own);
-                        Assert.Same(own, host.Server.GetClientSessionById(own.SessionID));
-                        Assert.Equal(3, host.Server.GetClientSessionCount());
-                    }
-                }
+                host.Server.CloseAndRemoveClientSession(id);
+                Assert.Equal(0, Net.Read(first));
+                Assert.Equal(1, host.Server.GetClientSessionCount());
+                Assert.Single(host.Events.WaitFor("disconnect " + id));
+
+                host.Connect().GetStream().Write(new byte[] { 8 });
+                host.Events.WaitFor("recv " + host.SessionId(3) + " 08");
+                TcpConnectionSession own = new TcpConnectionSession(Net.Args(16));
+                host.Server.AddClientSession(own);
+                Assert.Same(own, host.Server.GetClientSessionById(own.SessionID));
+                Assert.Equal(3, host.Server.GetClientSessionCount());
             }
         }
 
@@ -164,14 +143,12 @@ namespace ObnoTo.SocketLib.Tests
             {
                 host.Server.ClientSessionTimeout = 0;
                 host.Start();
-                using (TcpClient client = host.Connect())
-                {
-                    string id = host.SessionId(1);
+                TcpClient client = host.Connect();
+                string id = host.SessionId(1);
 
-                    host.Events.WaitFor("disconnect " + id, 1, 75000);
-                    Assert.Equal(0, Net.Read(client));
-                    Assert.Equal(0, host.Server.GetClientSessionCount());
-                }
+                host.Events.WaitFor("disconnect " + id, 1, 75000);
+                Assert.Equal(0, Net.Read(client));
+                Assert.Equal(0, host.Server.GetClientSessionCount());
             }
         }
 
@@ -181,28 +158,23 @@ namespace ObnoTo.SocketLib.Tests
             using (ServerHost host = new ServerHost(1))
             {
                 host.Start();
-                using (TcpClient first = host.Connect())
-                {
-                    string id = host.SessionId(1);
-                    host.Server.StopServer();
+                TcpClient first = host.Connect();
+                string id = host.SessionId(1);
+                host.Server.StopServer();
 
-                    Assert.Equal(0, Net.Read(first));
-                    host.Events.WaitFor("disconnect " + id);
-                    Assert.Equal(0, host.Server.GetClientSessionCount());
-                    Assert.Throws<SocketException>(() => host.Connect());
-                }
+                Assert.Equal(0, Net.Read(first));
+                host.Events.WaitFor("disconnect " + id);
+                Assert.Equal(0, host.Server.GetClientSessionCount());
+                Assert.Throws<SocketException>(() => host.Connect());
 
                 host.Start();
-                using (TcpClient second = host.Connect())
-                {
-                    string id = host.SessionId(2);
-                    second.GetStream().Write(new byte[] { 5 });
-                    host.Events.WaitFor("recv " + id + " 05");
+                TcpClient second = host.Connect();
+                second.GetStream().Write(new byte[] { 5 });
+                host.Events.WaitFor("recv " + host.SessionId(2) + " 05");
 
-                    host.Server.Dispose();
-                    Assert.Equal(0, Net.Read(second));
-                    Assert.Throws<SocketException>(() => host.Connect());
-                }
+                host.Server.Dispose();
+                Assert.Equal(0, Net.Read(second));
+                Assert.Throws<SocketException>(() => host.Connect());
             }
         }
     }
