@@ -61,7 +61,7 @@ namespace ObnoTo.SocketLib.Buffer
                     {
                         //会循环，需要计算剩余的空间是否足够写这些数据                     
                         int l = len - (this.Buffer.Length - WriteIndex);
-                        if (l <= ReadIndex)
+                        if (l < ReadIndex)
                         {
                             Array.Copy(data, offset, this.Buffer, WriteIndex, this.Buffer.Length - WriteIndex);
                             Array.Copy(data, offset + this.Buffer.Length - WriteIndex, this.Buffer, 0, l);
@@ -70,6 +70,7 @@ namespace ObnoTo.SocketLib.Buffer
                         else
                         {//buffer空间不够，需要重新分配并拷贝
                             Resize();
+                            AutoEvent.Set();//内层Write要重新获取AutoEvent，否则等待超时，数据丢失
                             this.Write(data,offset,len);
                         }
                     }
@@ -84,7 +85,7 @@ namespace ObnoTo.SocketLib.Buffer
                     else
                     {//要循环了
                         int l = len - (this.Buffer.Length - WriteIndex);
-                        if (l <= ReadIndex)
+                        if (l < ReadIndex)
                         {
                             Array.Copy(data, offset, this.Buffer, WriteIndex, this.Buffer.Length - WriteIndex);
                             Array.Copy(data, offset + this.Buffer.Length - WriteIndex, this.Buffer, 0, l);
@@ -93,6 +94,7 @@ namespace ObnoTo.SocketLib.Buffer
                         else
                         {//空间不够
                             Resize();
+                            AutoEvent.Set();
                             this.Write(data, offset, len);
                         }
                     }
@@ -107,7 +109,7 @@ namespace ObnoTo.SocketLib.Buffer
                     else
                     {//要循环了
                         int l = len - (this.Buffer.Length - WriteIndex);
-                        if (l <= ReadIndex)
+                        if (l < ReadIndex)
                         {
                             Array.Copy(data, offset, this.Buffer, WriteIndex, this.Buffer.Length - WriteIndex);
                             Array.Copy(data, offset + this.Buffer.Length - WriteIndex, this.Buffer, 0, l);
@@ -116,6 +118,7 @@ namespace ObnoTo.SocketLib.Buffer
                         else
                         {//空间不够
                             Resize();
+                            AutoEvent.Set();
                             this.Write(data, offset, len);
                         }
                     }
@@ -128,6 +131,7 @@ namespace ObnoTo.SocketLib.Buffer
                 else
                 { //剩余空间不足
                     Resize();
+                    AutoEvent.Set();
                     this.Write(data, offset, len);
                 }
 
@@ -158,7 +162,7 @@ namespace ObnoTo.SocketLib.Buffer
                 WriteIndex -= ReadIndex;
                 ReadIndex = 0;
             }
-            else if (ReadIndex != 0 || WriteIndex != 0)
+            else if (ReadIndex != WriteIndex)
             {
                 Array.Copy(this.Buffer, ReadIndex, NewBuffer, 0, this.Buffer.Length - ReadIndex);
                 Array.Copy(this.Buffer, 0, NewBuffer, this.Buffer.Length - ReadIndex, WriteIndex);
@@ -240,14 +244,14 @@ namespace ObnoTo.SocketLib.Buffer
                     iReadEnd = -1;
                     iReadEnd = StringUtil.Comparer(Buffer, ReadIndex, packEnd, 0, packEnd.Length, true);
 
-                    if (iReadEnd == -1)//如果没有找到结束符，返回 
+                    if (iReadEnd == -1 || iReadEnd >= WriteIndex)//如果没有找到结束符（WriteIndex之后是旧数据），返回 
                     {
                         return null;
                     }
 
                     byte[] packageData = new byte[iReadEnd - ReadIndex + 1]; //包含结束符的数据包 
                     Array.Copy(Buffer, ReadIndex, packageData, 0, (iReadEnd - ReadIndex + 1));
-                    ReadIndex = iReadEnd;
+                    ReadIndex = iReadEnd + 1;
                     if (ReadIndex == Buffer.Length)
                     {
                         ReadIndex = 0; //此处，不能correct indexes，因为虽然把数据写入到了末尾，但是开头还有可能存在，需要读取的数据
@@ -278,17 +282,17 @@ namespace ObnoTo.SocketLib.Buffer
 
                         if (WriteIndex != 0)
                         {
-                            ReadIndex = WriteIndex;
+                            ReadIndex = istart1;
                             iReadEnd = -1;
                             iReadEnd = StringUtil.Comparer(Buffer, ReadIndex, packEnd, 0, packEnd.Length, true);
-                            if (iReadEnd == -1)//如果没有找到结束符，返回 
+                            if (iReadEnd == -1 || iReadEnd >= WriteIndex)//如果没有找到结束符（WriteIndex之后是旧数据），返回 
                             {
                                 return null;
                             }
 
                             byte[] packageData = new byte[iReadEnd - ReadIndex + 1];
                             Array.Copy(Buffer, ReadIndex, packageData, 0, (iReadEnd - ReadIndex + 1));
-                            ReadIndex = iReadEnd;
+                            ReadIndex = iReadEnd + 1;
                             if (ReadIndex == Buffer.Length)
                             {
                                 ReadIndex = 0;
@@ -329,14 +333,14 @@ namespace ObnoTo.SocketLib.Buffer
                         {//没有找到结束符，从缓存开头查找
                             iReadEnd = StringUtil.Comparer(Buffer, 0, packEnd, 0, packEnd.Length, true);
                             //从头开始查找
-                            if (iReadEnd == -1)
+                            if (iReadEnd == -1 || iReadEnd >= WriteIndex)
                             {//还是没有找到 --必须是这个值，才是没有找到，因为后面需要加1计算包的长度。（开头读取数据的情况）
                                 return null;
                             }
                             byte[] tmpPacket = new byte[(Buffer.Length - ReadIndex) + iReadEnd + 1]; //包含结束符的数据包 
                             Array.Copy(Buffer, ReadIndex, tmpPacket, 0, (Buffer.Length - ReadIndex));
                             Array.Copy(Buffer, 0, tmpPacket, (Buffer.Length - ReadIndex), (iReadEnd + 1));
-                            ReadIndex = iReadEnd;
+                            ReadIndex = iReadEnd + 1;
                             if (ReadIndex == Buffer.Length)//end find segment
                             {
                                 ReadIndex = 0;
@@ -356,7 +360,7 @@ namespace ObnoTo.SocketLib.Buffer
                         {
                             byte[] packageData = new byte[iReadEnd - ReadIndex + 1]; //包含结束符的数据包 
                             Array.Copy(Buffer, ReadIndex, packageData, 0, (iReadEnd - ReadIndex + 1));
-                            ReadIndex = iReadEnd;
+                            ReadIndex = iReadEnd + 1;
 
                             if (ReadIndex == Buffer.Length)
                             {
@@ -449,6 +453,9 @@ namespace ObnoTo.SocketLib.Buffer
                 }
                 //如果上次发送协议的情况下，基本这种情况返回，
                 //并且，线程中需要休眠一定时间，不然会一直循环。
+                //包头和两个长度字节还没有全部写入，不能读取长度
+                if ((ReadIndex < WriteIndex ? WriteIndex - ReadIndex : Buffer.Length - ReadIndex + WriteIndex) < 3)
+                { return null; }
                 int packLen = -1;
                 if (ReadIndex <= Buffer.Length - 3)
                 {
@@ -525,7 +532,7 @@ namespace ObnoTo.SocketLib.Buffer
                             return null;
                         }
                         ReadIndex += packLen;
-                        if (ReadIndex == Buffer.Length - 1)
+                        if (ReadIndex == Buffer.Length)
                         { ReadIndex = 0; }
 
                         return data;
@@ -550,7 +557,7 @@ namespace ObnoTo.SocketLib.Buffer
                         {
                             //丢弃当前字节
                             ReadIndex++;
-                            if (ReadIndex == Buffer.Length - 1)
+                            if (ReadIndex == Buffer.Length)
                             { ReadIndex = 0; }
                             return null;
                         }
