@@ -59,7 +59,7 @@ namespace ObnoTo.SocketLib.Tests
             {
                 return client.GetStream().Read(new byte[16], 0, 16);
             }
-            catch (System.IO.IOException)
+            catch (System.IO.IOException e) when ((e.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionReset)
             {
                 return 0;       // reset by the peer
             }
@@ -137,11 +137,12 @@ namespace ObnoTo.SocketLib.Tests
         }
 
         /// <summary>
-        /// A connected client; it is closed after the server, when the host is disposed.
+        /// A connected client; it is closed after the server, when the host is disposed. Its fixed
+        /// receive window keeps a large send pending until the client reads.
         /// </summary>
-        public TcpClient Connect(int receiveBufferSize = 65536)
+        public TcpClient Connect()
         {
-            TcpClient client = new TcpClient { ReceiveBufferSize = receiveBufferSize, ReceiveTimeout = 5000 };
+            TcpClient client = new TcpClient { ReceiveBufferSize = 65536, ReceiveTimeout = 5000 };
             Clients.Add(client);
             client.Connect(EndPoint);
             return client;
