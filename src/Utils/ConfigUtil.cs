@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Configuration;
 
@@ -69,9 +70,9 @@ namespace ObnoTo.SocketLib.Utils
             }
 
             float i = defaultValue;
-            // float.TryParse reads the value with the current culture, so "1.5" can fail to parse
-            // where the decimal separator is a comma and the default is returned.
-            if (!float.TryParse(v, out i))
+            // The value is read with the invariant culture, so "1.5" is 1.5 whatever decimal
+            // separator the system's culture uses.
+            if (!float.TryParse(v, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out i))
             {
                 i = defaultValue;
             }

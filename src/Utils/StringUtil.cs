@@ -52,15 +52,12 @@ namespace ObnoTo.SocketLib.Utils
 
             for (int j = 0; j < srcLen; j++)
             {
-                for (int i = 0; i < destData.Length - destOffset; i++)
+                if (srcData[srcOffset + j] != destData[destOffset + j])
                 {
-                    if (srcData[srcOffset + j] == destData[destOffset + i])
-                    {
-                        return true;
-                    }
+                    return false;
                 }
             }
-            return false;
+            return true;
         }
         /// <summary>
         /// 指定开始Index，是否存在
@@ -82,14 +79,11 @@ namespace ObnoTo.SocketLib.Utils
                 return -1;
             }
 
-            for (int j = 0; j < srcLen; j++)
+            for (int i = 0; i <= destData.Length - destOffset - srcLen; i++)
             {
-                for (int i = 0; i < destData.Length - destOffset; i++)
+                if (Comparer(destData, destOffset + i, srcData, srcOffset, srcLen))
                 {
-                    if (srcData[srcOffset + j] == destData[destOffset + i])
-                    {
-                        return (Int32)(destOffset + i);
-                    }
+                    return (Int32)(destOffset + i);
                 }
             }
             return -1;

@@ -39,6 +39,10 @@ namespace ObnoTo.SocketLib.Tests
             Assert.False(StringUtil.Comparer(data, 4, "HELLO"));
             Assert.Equal(7, StringUtil.Comparer(data, 3, new byte[] { 3 }, 0, 1, true));
             Assert.Equal(-1, StringUtil.Comparer(data, 3, new byte[] { 4 }, 0, 1, true));
+            // Bytes match as a whole sequence, and only at the offset.
+            Assert.True(StringUtil.Comparer(data, 2, Encoding.ASCII.GetBytes("HE")));
+            Assert.False(StringUtil.Comparer(data, 0, Encoding.ASCII.GetBytes("HE")));
+            Assert.Equal(5, StringUtil.Comparer(data, 0, Encoding.ASCII.GetBytes("LO"), 0, 2, true));
             Assert.Equal("AB", StringUtil.CByte2String(new byte[] { 0x41, 0x42, 0, 0x43 }));
         }
 
