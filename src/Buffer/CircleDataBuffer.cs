@@ -274,10 +274,10 @@ namespace ObnoTo.SocketLib.Buffer
                     {//读索引到末尾没有找到数据
                         ReadIndex = 0;//从头部开始找
                         int istart1 = StringUtil.Comparer(Buffer, ReadIndex, packageStart, 0, packageStart.Length, true);
-                        if (istart1 == -1)
+                        if (istart1 == -1 || istart1 >= WriteIndex)
                         {
                             ReadIndex = WriteIndex;
-                            return null;//没有找到开始数据 
+                            return null;//没有找到开始数据（WriteIndex之后是旧数据） 
                         }
 
                         if (WriteIndex != 0)
@@ -443,12 +443,16 @@ namespace ObnoTo.SocketLib.Buffer
                     {
                         ReadIndex = 0;//从头部开始找 
                         int r1 = StringUtil.Comparer(Buffer, ReadIndex, packageStart, 0, packageStart.Length, true);
-                        if (r1 == -1)
+                        if (r1 == -1 || r1 >= WriteIndex)
                         {
                             ReadIndex = WriteIndex;
-                            return null;//没有找到开始数据 
+                            return null;//没有找到开始数据（WriteIndex之后是旧数据） 
                         }
                         ReadIndex = r1;
+                    }
+                    else
+                    {
+                        ReadIndex = r;
                     }
                 }
                 //如果上次发送协议的情况下，基本这种情况返回，

@@ -106,6 +106,17 @@ namespace ObnoTo.SocketLib.Tests
                 Write(buffer, 0x03);
                 Assert.Equal(new byte[] { 0x02, 0x55, 0x14, 0x2C, 0x52, 0x48, 0x03 }, buffer.ReadPackage(Start, End));
             }
+            // Where the buffer wraps and no start is left, an old start past the write index is not taken.
+            using (CircleDataBuffer buffer = new CircleDataBuffer(10))
+            {
+                Write(buffer, 0x02, 0x41, 0x03, 0x02, 0x42, 0x03, 0x5A, 0x5A);
+                buffer.ReadPackage(Start, End);
+                buffer.ReadPackage(Start, End);
+                Write(buffer, 0x5A, 0x5A, 0x5A);
+                Assert.Null(buffer.ReadPackage(Start, End));
+                Assert.Equal(Write(buffer, 0x02, 0x77, 0x03), buffer.ReadPackage(Start, End));
+                Assert.Null(buffer.ReadPackage(Start, End));
+            }
             // A write that fills the free space exactly.
             using (CircleDataBuffer buffer = new CircleDataBuffer(16))
             {
@@ -127,6 +138,29 @@ namespace ObnoTo.SocketLib.Tests
 
                 Assert.Equal(packet, buffer.ReadPackageVehicle(LaneStart, LaneEnds));
                 Assert.Null(buffer.ReadPackageVehicle(LaneStart, LaneEnds));
+            }
+        }
+
+        [Fact]
+        public void ReadPackageVehicleFindsTheStartWhereTheBufferWraps()
+        {
+            // Junk before a start that lies behind the read index.
+            using (CircleDataBuffer buffer = new CircleDataBuffer(16))
+            {
+                Write(buffer, 0xCB, 0x06, 0x00, 1, 2, 3, 4, 5, 6, 0xAC);
+                buffer.ReadPackageVehicle(LaneStart, LaneEnds);
+                Write(buffer, 0x11);
+                Assert.Equal(Write(buffer, 0xCB, 0x03, 0x00, 0x21, 0x22, 0x23, 0xAC), buffer.ReadPackageVehicle(LaneStart, LaneEnds));
+            }
+            // No start is left, and an old start past the write index is not taken.
+            using (CircleDataBuffer buffer = new CircleDataBuffer(16))
+            {
+                Write(buffer, 0xCB, 0x01, 0x00, 0x11, 0xAC, 0xCB, 0x02, 0x00, 0x21, 0x22, 0xAC, 0x5A);
+                buffer.ReadPackageVehicle(LaneStart, LaneEnds);
+                buffer.ReadPackageVehicle(LaneStart, LaneEnds);
+                Write(buffer, 0x5A, 0x5A, 0x5A, 0x5A, 0x5A, 0x5A);
+                Assert.Null(buffer.ReadPackageVehicle(LaneStart, LaneEnds));
+                Assert.Equal(Write(buffer, 0xCB, 0x00, 0x00, 0xAC), buffer.ReadPackageVehicle(LaneStart, LaneEnds));
             }
         }
 
