@@ -64,13 +64,23 @@ namespace ObnoTo.SocketLib.Tcp
         public void RecvData(SocketAsyncEventArgs args)
         {
             // A receive on a closed or unconnected socket returns silently without raising any
-            // event.
-            if (SocketObj == null || !SocketObj.Connected)
+            // event. The socket is read once, because CloseSocket on another thread can close it
+            // and clear the field at any time.
+            Socket socket = SocketObj;
+            if (socket == null || !socket.Connected)
                 return;
 
             args.Completed -= ConnectReadWriteAsyncArgs_Completed;
             args.Completed += ConnectReadWriteAsyncArgs_Completed;
-            bool willRaiseEvent = SocketObj.ReceiveAsync(args);
+            bool willRaiseEvent;
+            try
+            {
+                willRaiseEvent = socket.ReceiveAsync(args);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
             if (!willRaiseEvent)
             {
                 ProcessReceive(args);
@@ -83,7 +93,10 @@ namespace ObnoTo.SocketLib.Tcp
         /// <param name="args"></param>
         public void SendData(SocketAsyncEventArgs args)
         {
-            if (SocketObj == null || !SocketObj.Connected)
+            // The socket is read once, because CloseSocket on another thread can close it and
+            // clear the field at any time.
+            Socket socket = SocketObj;
+            if (socket == null || !socket.Connected)
             {
                 // Senders are always notified: a send on a closed socket reports a sent length of
                 // 0.
@@ -95,7 +108,17 @@ namespace ObnoTo.SocketLib.Tcp
             args.Completed -= ConnectReadWriteAsyncArgs_Completed;
             args.Completed += ConnectReadWriteAsyncArgs_Completed;
 
-            bool willRaiseEvent = SocketObj.SendAsync(args);
+            bool willRaiseEvent;
+            try
+            {
+                willRaiseEvent = socket.SendAsync(args);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Closed by another thread after the check above.
+                OnSocketSendData(new SocketSendDataEventArgs(args, 0));
+                return;
+            }
             if (!willRaiseEvent)
             {
                 ProcessSend(args);

@@ -346,6 +346,11 @@ namespace ObnoTo.SocketLib.Tcp
                         }
                         else
                         {//无可发送的缓存数据,发送当前的数据
+                            if (sendInfo.LastSendBuffer == null)
+                            {//缓存数据是在立即发送的数据之后发送的，没有等待发送的数据，发送完成
+                                OnSessionSendData(new SocketSendDataEventArgs(e.SendDataArgs, sendInfo.TotalSentCount));
+                                return;
+                            }
                             // All cached payloads have been sent, so the data this call was made
                             // for goes out now.
                             sendInfo.SendBuffer = sendInfo.LastSendBuffer;
@@ -400,13 +405,15 @@ namespace ObnoTo.SocketLib.Tcp
         /// <summary>
         /// Saves only the unsent part. If data was waiting behind the cache (LastSendBuffer), that
         /// pending data is saved whole instead. A cached payload that fails is still in the queue,
-        /// so it is resent from its start.
+        /// so it is resent from its start, and with nothing waiting behind it nothing is saved.
         /// </summary>
         private void SaveSendFailData(SocketAsyncEventArgs sendDataArgs)
         {
             SendDataInfo sendInfo = sendDataArgs.UserToken as SendDataInfo; 
 
             if (CacheSendFailDataCount <= 0)
+                return;
+            if (sendInfo.SendingIsCacheData && sendInfo.LastSendBuffer == null)
                 return;
             int dataLen = 0;
             byte[] dataCache = null;

@@ -53,7 +53,17 @@ namespace ObnoTo.SocketLib.Tcp
             // The socket's address family comes from the endpoint, so IPv4 and IPv6 endpoints both
             // work.
             ListenSocket = new Socket(localEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            ListenSocket.Bind(localEndPoint);
+            try
+            {
+                ListenSocket.Bind(localEndPoint);
+            }
+            catch
+            {
+                // 绑定失败（例如端口已被占用）时关闭新建的Socket。
+                ListenSocket.Close();
+                ListenSocket = null;
+                throw;
+            }
 
             // The backlog is raised to at least 100; for example, a request for 10 becomes 100 and
             // a request for 500 stays 500.
@@ -149,18 +159,28 @@ namespace ObnoTo.SocketLib.Tcp
                 // posted instead.
                 if (e.AcceptSocket == null || !e.AcceptSocket.Connected)
                 {
-                    //出现Socket错误，重新监听。
+                    //出现Socket错误，关闭该Socket，重新监听。
+                    if (e.AcceptSocket != null)
+                        e.AcceptSocket.Close();
                     StartAccept(e);
                     return;
                 }
 
-                //一个客户端连接被成功接收。
-                LogUtil.Instance.Info(String.Format("收到一个客户端连接({0})。", e.AcceptSocket.RemoteEndPoint.ToString()));
+                try
+                {
+                    //一个客户端连接被成功接收。
+                    LogUtil.Instance.Info(String.Format("收到一个客户端连接({0})。", e.AcceptSocket.RemoteEndPoint.ToString()));
 
-                //发出SocketAccepted事件。
-                TcpConnectionAsync conn = new TcpConnectionAsync(e.AcceptSocket);
-                SocketAcceptedEventArgs eventArg = new SocketAcceptedEventArgs(conn);
-                OnSocketAccepted(eventArg);
+                    //发出SocketAccepted事件。
+                    TcpConnectionAsync conn = new TcpConnectionAsync(e.AcceptSocket);
+                    SocketAcceptedEventArgs eventArg = new SocketAcceptedEventArgs(conn);
+                    OnSocketAccepted(eventArg);
+                }
+                catch (Exception ex)
+                {
+                    //处理这个连接时的异常不影响接收后面的连接。
+                    LogUtil.Instance.Error(string.Format("SocketAccepted处理遇到异常：({0})。", ex.Message.ToString()));
+                }
 
                 //完成监听工作。
                 StartAccept(e);

@@ -281,7 +281,8 @@ namespace ObnoTo.SocketLib.Tcp
         public int SendDataToSession(string sessionID, byte[] data)
         {
             // 检验SessionID是否有效
-            if (!this.ClientSessionList.ContainsKey(sessionID))
+            TcpConnectionSession theSession = GetClientSessionById(sessionID);
+            if (theSession == null)
             {
                 // The IDs are collected only for the log line. The empty catch means a failure
                 // while walking the keys still lets the method return -2.
@@ -299,6 +300,12 @@ namespace ObnoTo.SocketLib.Tcp
                 return -2;
             }
 
+            // 没有要发送的数据，不占用写异步对象
+            if (data == null || data.Length <= 0)
+            {
+                return 0;
+            }
+
             // 获取异步对象
             SocketAsyncEventArgs writeAsyncEventArgs = WritePool.Pop();
             // A return of -1 means every write object is in use by a send that has not finished
@@ -309,7 +316,6 @@ namespace ObnoTo.SocketLib.Tcp
             }
             
             // 发送信息
-            TcpConnectionSession theSession = this.ClientSessionList[sessionID];
             // The write object now belongs to the session. It comes back to WritePool only through
             // newSession_SessionSendData.
             theSession.SendData(writeAsyncEventArgs, data, false);
@@ -532,6 +538,9 @@ namespace ObnoTo.SocketLib.Tcp
                 // The flag stays false, so the next StartServer call tries to build the pools
                 // again.
                 IsServerInited = false;
+                // The error reaches the caller of StartServer, so the server does not start
+                // listening without pools.
+                throw;
             }
         }
 
@@ -560,15 +569,14 @@ namespace ObnoTo.SocketLib.Tcp
             {
                 foreach (string sessionid in allSessionID)
                 {
-                    if (ClientSessionList.ContainsKey(sessionid))
+                    // The look-up takes the read lock; a session that has left the list meanwhile
+                    // comes back as null and is skipped.
+                    TcpConnectionSession theSession = GetClientSessionById(sessionid);
+                    // A session stored under an ID can be null, so each one is checked before
+                    // it is closed.
+                    if (theSession != null)
                     {
-                        TcpConnectionSession theSession = ClientSessionList[sessionid];
-                        // A session stored under an ID can be null, so each one is checked before
-                        // it is closed.
-                        if (theSession != null)
-                        {
-                            theSession.CloseSession();
-                        }
+                        theSession.CloseSession();
                     }
                 }
             }

@@ -65,6 +65,8 @@ namespace ObnoTo.SocketLib.Tests
         public void NewestFailedSendsGoOutFirstAfterReConnect()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            // A small receive window keeps a large send pending until the peer reads.
+            listener.Server.ReceiveBufferSize = 65536;
             listener.Start();
             Recorder events = new Recorder();
             TcpConnectionSession session = NewSession(events);
@@ -85,6 +87,34 @@ namespace ObnoTo.SocketLib.Tests
                 session.SendData(sendArgs, new byte[] { 4 }, false);
 
                 Assert.Equal(new byte[] { 2, 3, 4 }, Net.ReadExactly(peer, 3));
+            }
+            session.CloseSession();
+
+            // An immediate send goes first and the cache drains behind it. A cached payload that
+            // fails partway stays cached once, whole.
+            byte[] big = Enumerable.Range(0, 8 << 20).Select(i => (byte)i).ToArray();
+            SocketAsyncEventArgs bigArgs = Net.Args(session.SendBufferSize);
+            session.SendData(bigArgs, big, false);
+            events.WaitFor("send 0", 4);
+            session.ReConnect(new SocketAsyncEventArgs(), (IPEndPoint)listener.LocalEndpoint);
+            using (TcpClient peer = listener.AcceptTcpClient())
+            {
+                events.WaitFor("connect True", 2);
+                session.SendData(bigArgs, new byte[] { 5 }, true);
+                Net.ReadExactly(peer, 100000);
+                peer.Client.LingerState = new LingerOption(true, 0);
+            }
+            events.WaitFor("send 0", 5);
+            session.ReConnect(new SocketAsyncEventArgs(), (IPEndPoint)listener.LocalEndpoint);
+            using (TcpClient peer = listener.AcceptTcpClient())
+            {
+                peer.ReceiveTimeout = 5000;
+                events.WaitFor("connect True", 3);
+                session.SendData(bigArgs, new byte[] { 6 }, true);
+                Assert.Equal(new byte[] { 6 }.Concat(big).ToArray(), Net.ReadExactly(peer, big.Length + 1));
+                events.WaitFor("send " + big.Length);
+                session.SendData(sendArgs, new byte[] { 7 }, false);
+                Assert.Equal(new byte[] { 7 }, Net.ReadExactly(peer, 1));
             }
             session.CloseSession();
             listener.Stop();

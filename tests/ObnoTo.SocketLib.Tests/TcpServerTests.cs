@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Sockets;
 using ObnoTo.SocketLib.Tcp;
@@ -19,6 +20,24 @@ namespace ObnoTo.SocketLib.Tests
 
                 Assert.Equal(new[] { "connect " + id + " True", "recv " + id + " 01-02-03" }, host.Events.All);
                 Assert.True(host.Server.ClientSessionList.ContainsKey(id));
+            }
+            // A connect handler that throws does not stop the server accepting.
+            using (ServerHost host = new ServerHost(10))
+            {
+                bool thrown = false;
+                host.Server.ServerSessionConnect += (s, e) => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
+                host.Start();
+                host.Connect();
+                host.SessionId(1);
+                host.Connect();
+                host.SessionId(2);
+            }
+            // Pools that cannot be made stop the start: it throws and nothing listens.
+            using (ServerHost host = new ServerHost(2))
+            {
+                host.Server.ReceiveBufferSize = 1 << 30;
+                Assert.Throws<OverflowException>(() => host.Start());
+                Assert.Throws<SocketException>(() => host.Connect());
             }
         }
 
@@ -67,6 +86,7 @@ namespace ObnoTo.SocketLib.Tests
                 byte[] big = new byte[8 << 20];
 
                 Assert.Equal(-2, host.Server.SendDataToSession("unknown", big));
+                Assert.Equal(0, host.Server.SendDataToSession(id, new byte[0]));
                 // The client reads nothing yet, so the one write object stays busy with big.
                 Assert.Equal(0, host.Server.SendDataToSession(id, big));
                 Assert.Equal(-1, host.Server.SendDataToSession(id, new byte[] { 1 }));
