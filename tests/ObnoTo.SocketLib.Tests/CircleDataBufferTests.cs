@@ -144,7 +144,7 @@ namespace ObnoTo.SocketLib.Tests
         [Fact]
         public void ReadPackageVehicleFindsTheStartWhereTheBufferWraps()
         {
-            // Junk before a start that lies behind the read index.
+            // Junk before a start that lies after the read index, before the buffer end.
             using (CircleDataBuffer buffer = new CircleDataBuffer(16))
             {
                 Write(buffer, 0xCB, 0x06, 0x00, 1, 2, 3, 4, 5, 6, 0xAC);
