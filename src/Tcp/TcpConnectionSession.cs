@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Sockets;
 using System.Collections;
+using ObnoTo.SocketLib.Utils;
 
 namespace ObnoTo.SocketLib.Tcp
 {
@@ -144,7 +145,7 @@ namespace ObnoTo.SocketLib.Tcp
                 // Zero or a negative value falls back to 10240 bytes per chunk, so a chunk size is
                 // never zero.
                 if (mSendBufferSize <= 0)
-                    mSendBufferSize = 10 * 1024;
+                    mSendBufferSize = ConfigUtil.BufferSize;
                 return mSendBufferSize;
             }
             set 

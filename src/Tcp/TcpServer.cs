@@ -129,7 +129,7 @@ namespace ObnoTo.SocketLib.Tcp
                 // for later reads.
                 if (mSendBufferSize <= 0)
                 {
-                    mSendBufferSize = 1024 * 10;
+                    mSendBufferSize = ConfigUtil.BufferSize;
                 }
 
                 return mSendBufferSize; 
@@ -148,7 +148,7 @@ namespace ObnoTo.SocketLib.Tcp
                 // for later reads.
                 if (mReceiveBufferSize <= 0)
                 {
-                    mReceiveBufferSize = 1024 * 10;
+                    mReceiveBufferSize = ConfigUtil.BufferSize;
                 }
                 return mReceiveBufferSize; 
             }
