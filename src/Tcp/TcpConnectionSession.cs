@@ -387,7 +387,7 @@ namespace ObnoTo.SocketLib.Tcp
             {//发送失败
                 // Setting Connected to false here raises SessionConnectStateChanged before the
                 // failed data is cached and reported.
-                NotifyConnectionStatue(false);
+                NotifyConnectionStatus(false);
                 SaveSendFailData(e.SendDataArgs);
                 OnSessionSendData(e);
             }
@@ -398,7 +398,7 @@ namespace ObnoTo.SocketLib.Tcp
         {
             LastUpdateTime = DateTime.Now;
         }
-        private void NotifyConnectionStatue(bool connected)
+        private void NotifyConnectionStatus(bool connected)
         {
             Connected = connected;
         }

@@ -202,7 +202,7 @@ namespace ObnoTo.SocketLib.Tcp
         {
             // 创建监听对象
             SocketListener = new TcpListenerAsync();
-            SocketListener.SocketAccepted += new EventHandler<SocketAcceptedEventArgs>(this.SocketConnection_SocketAccepted);
+            SocketListener.SocketAccepted += new EventHandler<SocketAcceptedEventArgs>(this.SocketListener_SocketAccepted);
                        
             // 服务状态
             IsWorking = false;
@@ -592,7 +592,7 @@ namespace ObnoTo.SocketLib.Tcp
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void SocketConnection_SocketAccepted(object sender, SocketAcceptedEventArgs e)
+        private void SocketListener_SocketAccepted(object sender, SocketAcceptedEventArgs e)
         {
             // A null result means MaxConnections sessions already hold read objects. The new
             // socket is closed straight away and no session is made.
