@@ -241,7 +241,6 @@ namespace ObnoTo.SocketLib.Buffer
                         return null;
                     }
 
-                    iReadEnd = -1;
                     iReadEnd = StringUtil.Comparer(Buffer, ReadIndex, packEnd, 0, packEnd.Length, true);
 
                     if (iReadEnd == -1 || iReadEnd >= WriteIndex)//如果没有找到结束符（WriteIndex之后是旧数据），返回 
@@ -270,7 +269,7 @@ namespace ObnoTo.SocketLib.Buffer
                 {
                     int istart = StringUtil.Comparer(Buffer, ReadIndex, packageStart, 0, packageStart.Length, true);
 
-                    if (istart == -1)  //## case 2.
+                    if (istart == -1)
                     {//读索引到末尾没有找到数据
                         ReadIndex = 0;//从头部开始找
                         int istart1 = StringUtil.Comparer(Buffer, ReadIndex, packageStart, 0, packageStart.Length, true);
@@ -283,7 +282,6 @@ namespace ObnoTo.SocketLib.Buffer
                         if (WriteIndex != 0)
                         {
                             ReadIndex = istart1;
-                            iReadEnd = -1;
                             iReadEnd = StringUtil.Comparer(Buffer, ReadIndex, packEnd, 0, packEnd.Length, true);
                             if (iReadEnd == -1 || iReadEnd >= WriteIndex)//如果没有找到结束符（WriteIndex之后是旧数据），返回 
                             {
@@ -313,7 +311,7 @@ namespace ObnoTo.SocketLib.Buffer
                             return null;
                         }
                     }
-                    else  //## case 1
+                    else
                     {
                         if (istart > WriteIndex && ReadIndex == 0)
                         {//查找到末尾开始数据，读数据为0，此时查找到的数据是无效的
@@ -325,7 +323,6 @@ namespace ObnoTo.SocketLib.Buffer
                             ReadIndex = istart;
                         }
 
-                        iReadEnd = -1;
                         iReadEnd = StringUtil.Comparer(Buffer, ReadIndex, packEnd, 0, packEnd.Length, true);
                         //找结束符，但是从读索引，而不是重启索引找
 
