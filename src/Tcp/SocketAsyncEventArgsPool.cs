@@ -55,7 +55,6 @@ namespace ObnoTo.SocketLib.Tcp
                     SocketAsyncEventArgs saea = ObjectPool.Pop();
                     BufferPoolMgr.FreeBuffer(saea);
                     saea.Dispose();
-                    saea = null;
                 }
             }
         }

@@ -39,11 +39,10 @@ namespace ObnoTo.SocketLib.Tcp
         {
             SessionID = Guid.NewGuid().ToString();
             LastUpdateTime = DateTime.Now;
-            Socket sk = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            TcpConnection = new TcpConnectionAsync(sk);
+            TcpConnection = new TcpConnectionAsync(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp));
             TcpConnection.SocketConnect += TcpConnection_SocketConnect;
             TcpConnection.SocketDisconnected += TcpConnection_SocketDisconnected;
-            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData; ;
+            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData;
             TcpConnection.SocketSendData += TcpConnection_SocketSendData;
             ReadAsyncEventArgs = readArgs;
             SendCacheDataQueue = new Queue<byte[]>();
@@ -56,7 +55,7 @@ namespace ObnoTo.SocketLib.Tcp
             TcpConnection = conn;
             TcpConnection.SocketConnect += TcpConnection_SocketConnect;
             TcpConnection.SocketDisconnected += TcpConnection_SocketDisconnected;
-            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData; ;
+            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData;
             TcpConnection.SocketSendData += TcpConnection_SocketSendData;
             ReadAsyncEventArgs = readArgs;
             SendCacheDataQueue = new Queue<byte[]>();
@@ -181,11 +180,10 @@ namespace ObnoTo.SocketLib.Tcp
                 TcpConnection.CloseSocket();
                 TcpConnection = null;
             }
-            Socket sk = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            TcpConnection = new TcpConnectionAsync(sk);
+            TcpConnection = new TcpConnectionAsync(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp));
             TcpConnection.SocketConnect += TcpConnection_SocketConnect;
             TcpConnection.SocketDisconnected += TcpConnection_SocketDisconnected;
-            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData; ;
+            TcpConnection.SocketRecvData += TcpConnection_SocketRecvData;
             TcpConnection.SocketSendData += TcpConnection_SocketSendData;
             TcpConnection.Connect(remoteEndPoint, connectArgs);
         }

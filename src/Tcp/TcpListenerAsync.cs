@@ -134,9 +134,8 @@ namespace ObnoTo.SocketLib.Tcp
 
         private void AcceptEventArg_Completed(object sender, SocketAsyncEventArgs e)
         {
-            SocketAsyncOperation lastOp = e.LastOperation;
             // This handler is only for accept completions; any other operation is ignored.
-            if (lastOp != SocketAsyncOperation.Accept)
+            if (e.LastOperation != SocketAsyncOperation.Accept)
                 return;
 
             ProcessAccept(e);
@@ -172,14 +171,12 @@ namespace ObnoTo.SocketLib.Tcp
                     LogUtil.Instance.Info(String.Format("收到一个客户端连接({0})。", e.AcceptSocket.RemoteEndPoint.ToString()));
 
                     //发出SocketAccepted事件。
-                    TcpConnectionAsync conn = new TcpConnectionAsync(e.AcceptSocket);
-                    SocketAcceptedEventArgs eventArg = new SocketAcceptedEventArgs(conn);
-                    OnSocketAccepted(eventArg);
+                    OnSocketAccepted(new SocketAcceptedEventArgs(new TcpConnectionAsync(e.AcceptSocket)));
                 }
                 catch (Exception ex)
                 {
                     //处理这个连接时的异常不影响接收后面的连接。
-                    LogUtil.Instance.Error(string.Format("SocketAccepted处理遇到异常：({0})。", ex.Message.ToString()));
+                    LogUtil.Instance.Error(string.Format("SocketAccepted处理遇到异常：({0})。", ex.Message));
                 }
 
                 //完成监听工作。
@@ -188,7 +185,7 @@ namespace ObnoTo.SocketLib.Tcp
             catch (Exception ex)
             {
                 //处理Accept出现的异常代码。
-                LogUtil.Instance.Error(string.Format("SocketAccepted处理遇到异常：({0})。", ex.Message.ToString()));
+                LogUtil.Instance.Error(string.Format("SocketAccepted处理遇到异常：({0})。", ex.Message));
             }
         }
 

@@ -395,8 +395,7 @@ namespace ObnoTo.SocketLib.Tcp
                 // that, all under the write lock.
                 if (ClientSessionList.ContainsKey(sessionID))
                 {
-                    TcpConnectionSession theSession = ClientSessionList[sessionID];
-                    theSession.CloseSession();
+                    ClientSessionList[sessionID].CloseSession();
                     ClientSessionList.Remove(sessionID);
                 }
             }
@@ -732,13 +731,12 @@ namespace ObnoTo.SocketLib.Tcp
                 DateTime now = DateTime.Now;
                 foreach (KeyValuePair<string, TcpConnectionSession> kv in ClientSessionList)
                 {
-                    var cSpan = now - kv.Value.LastUpdateTime;
                     // A session is closed either when it is disconnected and not set to reconnect,
                     // or when it has been idle longer than ClientSessionTimeout minutes. For
                     // example, the default of 10 means more than 600 seconds. A timeout of 0
                     // closes every session at each tick.
                     if ((!kv.Value.Connected && !kv.Value.IsAutoReConnect)
-                        || cSpan.TotalSeconds > (ClientSessionTimeout * 60))
+                        || (now - kv.Value.LastUpdateTime).TotalSeconds > (ClientSessionTimeout * 60))
                     {
                         theTimeoutSessionIDs.Add(kv.Key);
                     }
@@ -755,8 +753,7 @@ namespace ObnoTo.SocketLib.Tcp
                         // longer in the list is skipped.
                         if (ClientSessionList.ContainsKey(sessionId))
                         {
-                            TcpConnectionSession theTimeoutSession = ClientSessionList[sessionId];
-                            theTimeoutSession.CloseSession();
+                            ClientSessionList[sessionId].CloseSession();
                         }
 
                         theTimeoutSessionIDs.RemoveAt(i);
@@ -796,10 +793,9 @@ namespace ObnoTo.SocketLib.Tcp
                     {
                         foreach (KeyValuePair<string,TcpConnectionSession> kv in ClientSessionList)
                         {
-                            TcpConnectionSession theSession = kv.Value;
                             // Each session is disposed without being closed through
                             // CloseAndRemoveClientSession. The list is then cleared in one step.
-                            theSession.Dispose();
+                            kv.Value.Dispose();
                         }
                         ClientSessionList.Clear();
                     }

@@ -83,7 +83,7 @@ namespace ObnoTo.SocketLib.Utils
             {
                 if (Comparer(destData, destOffset + i, srcData, srcOffset, srcLen))
                 {
-                    return (Int32)(destOffset + i);
+                    return destOffset + i;
                 }
             }
             return -1;
